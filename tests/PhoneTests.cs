@@ -1,0 +1,2 @@
+using Xunit;
+public class PhoneTests { [Fact] public void T() { Assert.True(true); } }
