@@ -288,7 +288,12 @@ namespace Doubaner.Phone
                                 {
                                     // Cache the image if it isn't cached yet
                                     if (!IsImageCached(completion.Uri))
+                                    {
                                         CacheImage(completion.Stream, completion.Uri);
+                                        // Caching read the stream to its end; the picture is read
+                                        // again from its start.
+                                        completion.Stream.Position = 0;
+                                    }
 
                                     // Decoding errors are swallowed, leaving the Image's previous
                                     // Source in place.
