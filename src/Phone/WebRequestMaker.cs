@@ -96,8 +96,9 @@ namespace Doubaner.Phone
                     // failure already reported is not reported twice.
                     if (!HttpWebRequest.HaveResponse && !state.WasFailureOrCompleteInvoked)
                     {
-                        HttpWebRequest.Abort();
+                        // Marked first: the abort may run the response callback at once.
                         state.WasFailureInvoked = true;
+                        HttpWebRequest.Abort();
                         onTimeoutOrFailed();
                     }
                 }
@@ -198,8 +199,9 @@ namespace Doubaner.Phone
                 {
                     if (!HttpWebRequest.HaveResponse && !state.WasFailureOrCompleteInvoked)
                     {
-                        HttpWebRequest.Abort();
+                        // Marked first: the abort may run the response callback at once.
                         state.WasFailureInvoked = true;
+                        HttpWebRequest.Abort();
                         onTimeoutOrTechFail();
                     }
                 }
