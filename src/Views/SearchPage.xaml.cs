@@ -43,7 +43,7 @@ namespace Doubaner.Views
                     // The box is cleared before leaving so that coming back to this page does not
                     // search the same code again.
                     txtCode.Text = string.Empty;
-                    NavigationService.Navigate(new Uri("/View/DetailPage.xaml", UriKind.Relative));
+                    NavigationService.Navigate(new Uri("/Views/DetailPage.xaml", UriKind.Relative));
                 }
                 else
                 {
