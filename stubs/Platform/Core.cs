@@ -14,15 +14,11 @@ namespace System.Windows
 
     public class DependencyPropertyChangedEventArgs : EventArgs
     {
-        internal DependencyPropertyChangedEventArgs(DependencyProperty property, object oldValue, object newValue)
+        internal DependencyPropertyChangedEventArgs(object newValue)
         {
-            Property = property;
-            OldValue = oldValue;
             NewValue = newValue;
         }
 
-        public DependencyProperty Property { get; private set; }
-        public object OldValue { get; private set; }
         public object NewValue { get; private set; }
     }
 
@@ -72,7 +68,7 @@ namespace System.Windows
             var old = GetValue(dp);
             _values[dp] = value;
             if (!Equals(old, value) && dp.Metadata != null && dp.Metadata.Changed != null)
-                dp.Metadata.Changed(this, new DependencyPropertyChangedEventArgs(dp, old, value));
+                dp.Metadata.Changed(this, new DependencyPropertyChangedEventArgs(value));
         }
     }
 

@@ -17,36 +17,20 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        internal NavigationEventArgs(object content, Uri uri)
+        internal NavigationEventArgs(object content)
         {
             Content = content;
-            Uri = uri;
         }
 
         public object Content { get; private set; }
-        public Uri Uri { get; private set; }
     }
 
     public class NavigatingCancelEventArgs : EventArgs
     {
-        internal NavigatingCancelEventArgs(Uri uri)
-        {
-            Uri = uri;
-        }
-
-        public Uri Uri { get; private set; }
     }
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        internal NavigationFailedEventArgs(Uri uri, Exception exception)
-        {
-            Uri = uri;
-            Exception = exception;
-        }
-
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
         public bool Handled { get; set; }
     }
 
@@ -61,11 +45,6 @@ namespace System.Windows.Navigation
         internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame)
         {
             _frame = frame;
-        }
-
-        public bool CanGoBack
-        {
-            get { return _frame.CanGoBack; }
         }
 
         public bool Navigate(Uri source)
@@ -122,7 +101,7 @@ namespace Microsoft.Phone.Controls
         {
             Dispatcher.BeginInvoke(() =>
             {
-                Navigating?.Invoke(this, new NavigatingCancelEventArgs(source));
+                Navigating?.Invoke(this, new NavigatingCancelEventArgs());
                 PhoneApplicationPage page;
                 try
                 {
@@ -132,7 +111,7 @@ namespace Microsoft.Phone.Controls
                 }
                 catch (Exception e)
                 {
-                    var failed = new NavigationFailedEventArgs(source, e);
+                    var failed = new NavigationFailedEventArgs();
                     NavigationFailed?.Invoke(this, failed);
                     if (failed.Handled)
                         return;
@@ -140,7 +119,7 @@ namespace Microsoft.Phone.Controls
                 }
                 if (Content is PhoneApplicationPage)
                     _backStack.Push((PhoneApplicationPage)Content);
-                Show(page, source);
+                Show(page);
             });
             return true;
         }
@@ -149,16 +128,16 @@ namespace Microsoft.Phone.Controls
         {
             Dispatcher.BeginInvoke(() =>
             {
-                Navigating?.Invoke(this, new NavigatingCancelEventArgs(null));
-                Show(_backStack.Pop(), null);
+                Navigating?.Invoke(this, new NavigatingCancelEventArgs());
+                Show(_backStack.Pop());
             });
         }
 
-        private void Show(PhoneApplicationPage page, Uri source)
+        private void Show(PhoneApplicationPage page)
         {
             Content = page;
             page.NavigationService = new NavigationService(this);
-            var args = new NavigationEventArgs(page, source);
+            var args = new NavigationEventArgs(page);
             Navigated?.Invoke(this, args);
             page.OnNavigatedTo(args);
         }
@@ -268,7 +247,6 @@ namespace Microsoft.Phone.Shell
 
     public class ApplicationBarIconButton
     {
-        public Uri IconUri { get; set; }
         public string Text { get; set; }
 
         public event EventHandler Click;
