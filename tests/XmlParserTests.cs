@@ -21,14 +21,19 @@ public class XmlParserTests
         Assert.Equal("", book.Tranlator);
         Assert.Equal("译者:乙", XmlParser.GetBook(Entry.Replace("translator\"></", "translator\">乙</")).Tranlator);
         Assert.Null(XmlParser.GetBook("<feed>\n  <title>no entry</title>\n</feed>").Title);
+        var compact = XmlParser.GetBook(Entry.Replace("\n", "").Replace("  ", ""));
+        Assert.Equal(new[] { "页数:300", "定价:20元", "评分:8.5" }, new[] { compact.Pages, compact.Price, compact.Rating });
     }
 
     [Fact]
     public void GetCommentsGivesEachReviewAndItsRatingInStars()
     {
         var comments = XmlParser.GetComments("<feed xmlns:gd=\"g\">\n<entry>\n<title>好</title>\n<author><name>丙</name></author>\n"
-            + "<updated>2011-03-02T09:30:00Z</updated>\n<summary>值得读</summary>\n<gd:rating value=\"4\"/>\n</entry>\n</feed>");
-        var comment = Assert.Single(comments);
+            + "<updated>2011-03-02T09:30:00Z</updated>\n<summary>值得读</summary>\n<gd:rating value=\"4\"/>\n</entry>\n"
+            + "<entry>\n<title>无评分</title>\n<author><name>丁</name></author>\n<updated>2011-03-03T09:30:00Z</updated>\n<summary>一般</summary>\n</entry>\n</feed>");
+        Assert.Equal(2, comments.Count);
+        Assert.Equal("", comments[1].Rating);
+        var comment = comments[0];
         Assert.Equal("好", comment.Title);
         Assert.Equal("丙", comment.Author);
         Assert.Equal("值得读", comment.Summary);

@@ -70,13 +70,14 @@ namespace Doubaner.Core
             if (reader.ReadToFollowing("entry"))
             {
                 // Reads to the end of the document, so repeated elements such as several authors
-                // leave only the last value.
+                // leave only the last value. ReadString stops on the end tag, so the next Read
+                // reaches the following element even with no whitespace between them.
                 while (reader.Read())
                 {
                     if (reader.IsStartElement("title"))
-                        book.Title = reader.ReadElementContentAsString().Trim();
+                        book.Title = reader.ReadString().Trim();
                     else if (reader.IsStartElement("name"))
-                        book.Author = "作者:" + reader.ReadElementContentAsString().Trim();
+                        book.Author = "作者:" + reader.ReadString().Trim();
                     else if (reader.IsStartElement("link"))
                     {
                         // Attributes are read by position, not by name. The second must equal
@@ -87,17 +88,17 @@ namespace Doubaner.Core
                     else if (reader.IsStartElement("gd:rating"))
                         book.Rating = "评分:" + reader.GetAttribute(0);
                     else if (reader.IsStartElement("summary"))
-                        book.Summary = reader.ReadElementContentAsString().Trim();
+                        book.Summary = reader.ReadString().Trim();
                     //解析 db:attribute
                     else if (reader.IsStartElement("db:attribute"))
                     {
                         // The first attribute selects the field. Content is read only for the
                         // listed keys, and any other key is skipped.
                         if (reader.GetAttribute(0) == "pages")
-                            book.Pages = "页数:" + reader.ReadElementContentAsString().Trim();
+                            book.Pages = "页数:" + reader.ReadString().Trim();
                         else if (reader.GetAttribute(0) == "translator")
                         {
-                            book.Tranlator = reader.ReadElementContentAsString().Trim();
+                            book.Tranlator = reader.ReadString().Trim();
                             // The label is added only when the value is non-empty, so a blank
                             // translator stays an empty string.
                             if (!string.IsNullOrEmpty(book.Tranlator))
@@ -106,16 +107,16 @@ namespace Doubaner.Core
                             }
                         }
                         else if (reader.GetAttribute(0) == "price")
-                            book.Price = "定价:" + reader.ReadElementContentAsString().Trim();
+                            book.Price = "定价:" + reader.ReadString().Trim();
                         //出版社
                         else if (reader.GetAttribute(0) == "publisher")
-                            book.Publisher = "出版社:" + reader.ReadElementContentAsString().Trim();
+                            book.Publisher = "出版社:" + reader.ReadString().Trim();
                         //出版发布时间
                         else if (reader.GetAttribute(0) == "pubdate")
-                            book.Pubdate = "出版年:" + reader.ReadElementContentAsString().Trim();
+                            book.Pubdate = "出版年:" + reader.ReadString().Trim();
                         //作者简介
                         else if (reader.GetAttribute(0) == "author-intro")
-                            book.AuthorIntro = reader.ReadElementContentAsString().Trim();
+                            book.AuthorIntro = reader.ReadString().Trim();
                     }
                 }
             }
@@ -136,8 +137,8 @@ namespace Doubaner.Core
             var doc = new HtmlDocument();
             doc.LoadHtml(strXml);
 
-            // Every entry must have updated, author/name, title, summary and a gd:rating with a
-            // value attribute. There is no fallback when one is missing.
+            // Every entry must have updated, author/name, title and summary; a gd:rating, when
+            // present, must have a value attribute. An entry without one gets an empty rating.
             var result = doc.DocumentNode.Element("feed").Elements("entry");
             Comment comment;
             foreach (var item in result)
@@ -150,7 +151,8 @@ namespace Doubaner.Core
                 comment.Title = item.Element("title").InnerText;
                 comment.Summary = item.Element("summary").InnerText;
                 // The raw value gets the star suffix, so "4" becomes "4星".
-                comment.Rating = item.Element("gd:rating").Attributes["value"].Value + "星";
+                var rating = item.Element("gd:rating");
+                comment.Rating = rating == null ? "" : rating.Attributes["value"].Value + "星";
 
                 comments.Add(comment); 
             }
