@@ -53,9 +53,8 @@ namespace Doubaner.Phone
                 page.SetValue(SystemTray.OpacityProperty, 0.6);
                 page.SetValue(SystemTray.BackgroundColorProperty,
                               Color.FromArgb(255, 0, 0, 0));
-                // Alpha 0 makes the tray foreground fully transparent.
                 page.SetValue(SystemTray.ForegroundColorProperty,
-                              Color.FromArgb(0, 255, 255, 255));
+                              Color.FromArgb(255, 255, 255, 255));
             }
         }
 
@@ -120,11 +119,11 @@ namespace Doubaner.Phone
                 _isBusy = value;
                 Deployment.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    // This also shows or hides the whole status bar, so the last of IsShow and
-                    // IsBusy to be set decides whether it is visible.
+                    // This also shows the whole status bar while busy, and keeps it shown while
+                    // IsShow is set.
                     if (_currentPage != null)
                     {
-                        _currentPage.SetValue(SystemTray.IsVisibleProperty, value);
+                        _currentPage.SetValue(SystemTray.IsVisibleProperty, value || _isShow);
                     }
                     _mangoIndicator.IsIndeterminate = value;
                 }));

@@ -101,7 +101,10 @@ namespace Host
                 var page = (PhoneApplicationPage)Frame.Content;
                 var screen = new StringBuilder("+-- " + page.GetType().FullName + "\n");
                 var indicator = page.GetValue(SystemTray.ProgressIndicatorProperty) as ProgressIndicator;
-                if (Equals(page.GetValue(SystemTray.IsVisibleProperty), true) && indicator != null && indicator.IsVisible && !string.IsNullOrEmpty(indicator.Text))
+                var foreground = page.GetValue(SystemTray.ForegroundColorProperty) as System.Windows.Media.Color?;
+                // The tray's text shows only when the tray is visible and its foreground is not transparent.
+                if (Equals(page.GetValue(SystemTray.IsVisibleProperty), true) && (foreground == null || foreground.Value.A > 0)
+                    && indicator != null && indicator.IsVisible && !string.IsNullOrEmpty(indicator.Text))
                     screen.Append("| status bar: " + indicator.Text + "\n");
                 Render(page.Content, "| ", screen);
                 if (page.ApplicationBar != null && page.ApplicationBar.IsVisible)
