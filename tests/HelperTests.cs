@@ -28,7 +28,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void PostsItsBodyAndReportsASilentServerOnceAfterTheTimeout()
+    public void PostsItsBodyKeepsTwoRequestsApartAndReportsASilentServerOnceAfterTheTimeout()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -52,6 +52,24 @@ public class HelperTests
         }
         Assert.StartsWith("POST / HTTP/1.1", received);
         Assert.Equal("ok", replied);
+
+        var answered = new CountdownEvent(2);
+        int completed = 0;
+        for (int i = 0; i < 2; i++)
+            new WebRequestMaker().StartWithTimeout(url, TimeSpan.FromSeconds(10), reply =>
+            {
+                Interlocked.Increment(ref completed);
+                answered.Signal();
+            }, () => answered.Signal());
+        for (int i = 0; i < 2; i++)
+            using (var client = listener.AcceptTcpClient())
+            {
+                client.GetStream().Read(new byte[4096], 0, 4096);
+                client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"));
+                Thread.Sleep(300);
+            }
+        Assert.True(answered.Wait(5000));
+        Assert.Equal(2, completed);
 
         int failures = 0, completions = 0;
         new WebRequestMaker().StartWithTimeout(url, TimeSpan.FromSeconds(0.5), reply => completions++, () => failures++);

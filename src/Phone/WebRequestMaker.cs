@@ -6,12 +6,11 @@ using System.Windows.Threading;
 namespace Doubaner.Phone
 {
     /// <summary>
-    /// The request is held in a static field, so a second request started before the first finishes
-    /// replaces the one the earlier callbacks and timer read.
+    /// The request is held in an instance field, so each request needs its own WebRequestMaker.
     /// </summary>
     public class WebRequestMaker
     {
-        public static HttpWebRequest HttpWebRequest;
+        public HttpWebRequest HttpWebRequest;
         public NetworkStatusProvider NetworkStatusProvider { get; set; }
 
         /// <summary>
@@ -135,14 +134,26 @@ namespace Doubaner.Phone
             HttpWebRequest.BeginGetRequestStream(new AsyncCallback(
                 delegate(IAsyncResult BeginGetRequestresult)
                 {
-                    // Runs on a background thread; an exception here is not caught, so neither
-                    // callback runs and only the timer can report failure.
-                    Stream postStream = HttpWebRequest.EndGetRequestStream(BeginGetRequestresult);
-                    var writer = new StreamWriter(postStream);
-                    writer.Write(postStr);
-                    // Closing the writer closes the request stream, which must happen before
-                    // BeginGetResponse or the body is not sent.
-                    writer.Close();
+                    // Runs on a background thread, or inside Abort when the timer aborts first; a
+                    // failure here is reported like a failed response.
+                    try
+                    {
+                        Stream postStream = HttpWebRequest.EndGetRequestStream(BeginGetRequestresult);
+                        var writer = new StreamWriter(postStream);
+                        writer.Write(postStr);
+                        // Closing the writer closes the request stream, which must happen before
+                        // BeginGetResponse or the body is not sent.
+                        writer.Close();
+                    }
+                    catch (Exception)
+                    {
+                        if (!state.WasFailureOrCompleteInvoked)
+                        {
+                            onTimeoutOrTechFail();
+                        }
+                        state.WasFailureInvoked = true;
+                        return;
+                    }
 
                     HttpWebRequest.BeginGetResponse(
                         resultBeginGetResponse =>
