@@ -199,10 +199,11 @@ namespace Doubaner.Phone
                         {
                             // A cache hit needs no web request. The stream is decoded later on the
                             // UI thread.
-                            if (LoadCachedImage(request.Uri) != null)
+                            var cachedStream = LoadCachedImage(request.Uri);
+                            if (cachedStream != null)
                             {
                                 // Notify the image completed event once we exit the lock
-                                pendingCompletions.Enqueue(new PendingCompletion(request.Image, request.Uri, LoadCachedImage(request.Uri)));
+                                pendingCompletions.Enqueue(new PendingCompletion(request.Image, request.Uri, cachedStream));
                             }
                         }
                         // Pull the image from a web request
