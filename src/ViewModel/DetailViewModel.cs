@@ -79,11 +79,11 @@ namespace Doubaner.ViewModel
            
             // Parsing happens here, before the dispatch, so the UI thread only does the
             // assignment.
-            var b = XmlParser.GetBook(strXml);
+            var book = XmlParser.GetBook(strXml);
 
             DispatcherHelper.BeginInvokeOnUIThread(() =>
             {
-                ViewModelLocator.DetailViewModelStatic.Book = b;
+                ViewModelLocator.DetailViewModelStatic.Book = book;
             });
         }
 
@@ -133,11 +133,11 @@ namespace Doubaner.ViewModel
             }
 
             // Replaces the whole collection rather than adding to it.
-            var commments = XmlParser.GetComments(strXml);
+            var comments = XmlParser.GetComments(strXml);
 
             DispatcherHelper.BeginInvokeOnUIThread(() =>
             {
-                ViewModelLocator.DetailViewModelStatic.Comments = commments; ;
+                ViewModelLocator.DetailViewModelStatic.Comments = comments;
             });
         }
         #endregion
