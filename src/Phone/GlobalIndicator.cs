@@ -58,17 +58,17 @@ namespace Doubaner.Phone
             }
         }
 
-        private static GlobalIndicator _in;
+        private static GlobalIndicator _instance;
 
         public static GlobalIndicator Instance
         {
             get
             {
-                if (_in == null)
+                if (_instance == null)
                 {
-                    _in = new GlobalIndicator();
+                    _instance = new GlobalIndicator();
                 }
-                return _in;
+                return _instance;
             }
         }
 
