@@ -302,8 +302,7 @@ namespace Doubaner.Phone
                                     {
                                         var bitmapImage = new BitmapImage();
                                         bitmapImage.SetSource(completion.Stream);
-                                        var imageSource = bitmapImage;
-                                        completion.Image.Source = imageSource;
+                                        completion.Image.Source = bitmapImage;
                                     }
                                     catch (Exception)
                                     {
