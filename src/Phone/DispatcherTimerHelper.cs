@@ -10,11 +10,11 @@ namespace Doubaner.Phone
         /// One-shot delay: the action runs once and then the timer stops. Call it from the UI
         /// thread; OnWithDispatcher is the variant for other threads.
         /// </summary>
-        public static void On(TimeSpan fromSeconds,Action action)
+        public static void On(TimeSpan interval,Action action)
         {
             DispatcherTimer timer = new DispatcherTimer()
             {
-                Interval = fromSeconds
+                Interval = interval
             };
             timer.Tick += (s, args) =>
             {
@@ -30,13 +30,13 @@ namespace Doubaner.Phone
         /// The same one-shot timer, but it is created on the UI dispatcher, so it can be called
         /// from any thread.
         /// </summary>
-        public static void OnWithDispatcher(TimeSpan fromSeconds, Action action)
+        public static void OnWithDispatcher(TimeSpan interval, Action action)
         {
             Deployment.Current.Dispatcher.BeginInvoke(() =>
             {
                 DispatcherTimer timer = new DispatcherTimer()
                 {
-                    Interval = fromSeconds
+                    Interval = interval
                 };
                 timer.Tick += (s, args) =>
                 {
