@@ -132,13 +132,13 @@ namespace Doubaner.Phone
             HttpWebRequest.Accept = "utf-8";
 
             HttpWebRequest.BeginGetRequestStream(new AsyncCallback(
-                delegate(IAsyncResult BeginGetRequestresult)
+                delegate(IAsyncResult requestStreamResult)
                 {
                     // Runs on a background thread, or inside Abort when the timer aborts first; a
                     // failure here is reported like a failed response.
                     try
                     {
-                        Stream postStream = HttpWebRequest.EndGetRequestStream(BeginGetRequestresult);
+                        Stream postStream = HttpWebRequest.EndGetRequestStream(requestStreamResult);
                         var writer = new StreamWriter(postStream);
                         writer.Write(postStr);
                         // Closing the writer closes the request stream, which must happen before
